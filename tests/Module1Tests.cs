@@ -57,5 +57,52 @@ namespace rendavel.RegExpFileRename.Tests
             run("mono", new[] { exe }, "", out output);
             Assert.Contains("-r#i<regular expression>", output);
         }
+
+        [Fact]
+        public void RenameRenamesMatchingFilesInPlace()
+        {
+            string pics = Path.Combine(folder, "pics");
+            Directory.CreateDirectory(Path.Combine(pics, "sub"));
+            foreach (string name in new[] { "IMG_0001.JPG", "STA_0003.JPG", "notes.txt", Path.Combine("sub", "IMG_0004.JPG") })
+            {
+                File.WriteAllText(Path.Combine(pics, name), name);
+            }
+            string output;
+            Assert.Equal(0, run("mono", new[] { exe, "-ipics", "-r0i^IMG_([0-9]{4})\\.JPG$", "-r0o2$1.jpg", "-r1i^ST(.)_([0-9]{4})\\.JPG$", "-r1o2$2$1.jpg", "-s", "-p" }, "", out output));
+
+            Assert.Equal("IMG_0001.JPG", File.ReadAllText(Path.Combine(pics, "20001.jpg")));
+            Assert.Equal("STA_0003.JPG", File.ReadAllText(Path.Combine(pics, "20003A.jpg")));
+            Assert.True(File.Exists(Path.Combine(pics, "sub", "20004.jpg")));
+            Assert.Equal("notes.txt", File.ReadAllText(Path.Combine(pics, "notes.txt")));
+            Assert.Contains("IMG_0001.JPG > RegEx 1 > 20001.jpg", output);
+            Assert.Contains("STA_0003.JPG > RegEx 2 > 20003A.jpg", output);
+        }
+
+        [Fact]
+        public void RenameLeavesSubfoldersOutputOnlyAndTakenTargetsAlone()
+        {
+            string pics = Path.Combine(folder, "pics");
+            Directory.CreateDirectory(Path.Combine(pics, "sub"));
+            foreach (string name in new[] { "IMG_0001.JPG", "IMG_0002.JPG", "20002.jpg", Path.Combine("sub", "IMG_0004.JPG") })
+            {
+                File.WriteAllText(Path.Combine(pics, name), name);
+            }
+            string output;
+
+            // -o lists the renames and moves nothing
+            run("mono", new[] { exe, "-ipics", "-r0i^IMG_([0-9]{4})\\.JPG$", "-r0o2$1.jpg", "-o", "-p" }, "", out output);
+            Assert.Contains("IMG_0001.JPG > RegEx 1 > 20001.jpg", output);
+            Assert.True(File.Exists(Path.Combine(pics, "IMG_0001.JPG")));
+            Assert.False(File.Exists(Path.Combine(pics, "20001.jpg")));
+
+            // without -s sub/ is left alone; a taken target is skipped
+            run("mono", new[] { exe, "-ipics", "-r0i^IMG_([0-9]{4})\\.JPG$", "-r0o2$1.jpg", "-p" }, "", out output);
+            Assert.True(File.Exists(Path.Combine(pics, "20001.jpg")));
+            Assert.DoesNotContain("IMG_0004.JPG", output);
+            Assert.True(File.Exists(Path.Combine(pics, "sub", "IMG_0004.JPG")));
+            Assert.Contains("Skipped file: target already exists", output);
+            Assert.Equal("IMG_0002.JPG", File.ReadAllText(Path.Combine(pics, "IMG_0002.JPG")));
+            Assert.Equal("20002.jpg", File.ReadAllText(Path.Combine(pics, "20002.jpg")));
+        }
     }
 }

@@ -215,17 +215,17 @@ namespace rendavel.RegExpFileRename
                 {
                     for (int r = 0; r < inputPatterns.Length; r++)
                     {
-                        string newName = new Regex(inputPatterns[r], RegexOptions.IgnoreCase).Replace(files[f].ToString(), outputPatterns[r]);
-                        if (newName != files[f].ToString())
+                        string newName = new Regex(inputPatterns[r], RegexOptions.IgnoreCase).Replace(files[f].Name, outputPatterns[r]);
+                        if (newName != files[f].Name)
                         {
                             Console.WriteLine(files[f].FullName + " > RegEx " + (r + 1) + " > " + newName);
-                            if (File.Exists(files[f].Directory + "\\" + newName))
+                            if (File.Exists(Path.Combine(files[f].DirectoryName, newName)))
                             {
                                 Console.WriteLine("Skipped file: target already exists");
                             }
                             else if (!outputOnly)
                             {
-                                File.Move(files[f].FullName, files[f].Directory + "\\" + newName);
+                                File.Move(files[f].FullName, Path.Combine(files[f].DirectoryName, newName));
                             }
                             r = inputPatterns.Length;
                         }
