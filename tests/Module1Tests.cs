@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -9,7 +10,9 @@ namespace rendavel.RegExpFileRename.Tests
     // Starts the built RegExpFileRename.exe under mono, as its users run it, each test in a temp folder of its own.
     public class Module1Tests : IDisposable
     {
-        private static readonly string exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "src", "C++", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net48", "RegExpFileRename.exe"));
+        private static readonly string root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", ".."));
+        private static readonly string exe = Path.Combine(root, "src", "C++", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net48", "RegExpFileRename.exe");
+        private static readonly string shell = Path.Combine("registry", "ClassesRoot", "directory", "shell");
         private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
         public void Dispose()
@@ -103,6 +106,42 @@ namespace rendavel.RegExpFileRename.Tests
             Assert.Contains("Skipped file: target already exists", output);
             Assert.Equal("IMG_0002.JPG", File.ReadAllText(Path.Combine(pics, "IMG_0002.JPG")));
             Assert.Equal("20002.jpg", File.ReadAllText(Path.Combine(pics, "20002.jpg")));
+        }
+
+        // the Y/N prompt needs a console: these run in a pseudo-terminal, with MONO_REGISTRY_PATH at a copy of stubs/registry
+        [Fact]
+        public void ExplorerEntryWritesMenuAndCommandKeys()
+        {
+            Directory.CreateDirectory(Path.Combine(folder, shell));
+            File.Copy(Path.Combine(root, "stubs", shell, "values.xml"), Path.Combine(folder, shell, "values.xml"));
+            string output;
+            Assert.Equal(0, run("script", new[] { "-qec", "mono '" + exe + "' '-eRename photos' -ipics -r0ia -r0ob -p", "/dev/null" }, "y", out output));
+
+            Assert.Contains(">Rename photos<", File.ReadAllText(Path.Combine(folder, shell, "rename photos", "values.xml")));
+            string command = File.ReadAllText(Path.Combine(folder, shell, "rename photos", "command", "values.xml"));
+            Assert.Matches(Regex.Escape(">" + exe + " -i&quot;%1&quot; ") + " *" + Regex.Escape("-r0ia -r0ob -p<"), command);
+            Assert.DoesNotContain("-ipics", command);
+        }
+
+        [Fact]
+        public void ExplorerEntryWritesNothingWhenRefusedUnnamedOrWithoutShellKey()
+        {
+            Directory.CreateDirectory(Path.Combine(folder, shell));
+            File.Copy(Path.Combine(root, "stubs", shell, "values.xml"), Path.Combine(folder, shell, "values.xml"));
+            string output;
+
+            run("script", new[] { "-qec", "mono '" + exe + "' '-eRename photos' -r0ia -r0ob -p", "/dev/null" }, "n", out output);
+            Assert.DoesNotContain("Creating key", output);
+            Assert.False(Directory.Exists(Path.Combine(folder, shell, "rename photos")));
+
+            run("mono", new[] { exe, "-eX", "-p" }, "", out output);
+            Assert.Contains("Please supply menu entry name", output);
+            Assert.DoesNotContain("[Y]es / [N]o", output);
+
+            Directory.Delete(Path.Combine(folder, "registry"), true);
+            Directory.CreateDirectory(Path.Combine(folder, "registry"));
+            Assert.Equal(255, run("script", new[] { "-qec", "mono '" + exe + "' '-eRename photos' -r0ia -r0ob -p", "/dev/null" }, "y", out output));
+            Assert.Contains("Failed to open ClassesRoot\\Directory\\shell", output);
         }
     }
 }
