@@ -57,8 +57,9 @@ namespace rendavel.RegExpFileRename.Tests
             }
             Assert.DoesNotContain("Press Any Key To Continue", output);
 
-            run("mono", new[] { exe }, "", out output);
+            run("mono", new[] { exe, "-?" }, "", out output);
             Assert.Contains("-r#i<regular expression>", output);
+            Assert.Contains("Press Any Key To Continue", output);
         }
 
         [Fact]
@@ -106,6 +107,12 @@ namespace rendavel.RegExpFileRename.Tests
             Assert.Contains("Skipped file: target already exists", output);
             Assert.Equal("IMG_0002.JPG", File.ReadAllText(Path.Combine(pics, "IMG_0002.JPG")));
             Assert.Equal("20002.jpg", File.ReadAllText(Path.Combine(pics, "20002.jpg")));
+
+            // an input pattern without its output pattern, an output without its input and one past the last output are passed over
+            Assert.Equal(0, run("mono", new[] { exe, "-ipics", "-r0i^IMG_", "-r0oimg_", "-r1i^20001", "-r2o3", "-r3i^2", "-p" }, "", out output));
+            Assert.True(File.Exists(Path.Combine(pics, "img_0002.JPG")));
+            Assert.True(File.Exists(Path.Combine(pics, "20001.jpg")));
+            Assert.True(File.Exists(Path.Combine(pics, "20002.jpg")));
         }
 
         // the Y/N prompt needs a console: these run in a pseudo-terminal, with MONO_REGISTRY_PATH at a copy of stubs/registry

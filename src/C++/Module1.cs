@@ -151,7 +151,7 @@ namespace rendavel.RegExpFileRename
             for (int i = 0; i < inputPatterns.Length; i++)
             {
                 Console.Write("RegEx " + (i + 1) + ": " + inputPatterns[i] + " => ");
-                if (outputPatterns[i].Length >= i + 1)
+                if (outputPatterns.Length >= i + 1 && outputPatterns[i] != null)
                 {
                     Console.WriteLine(outputPatterns[i]);
                 }
@@ -215,6 +215,10 @@ namespace rendavel.RegExpFileRename
                 {
                     for (int r = 0; r < inputPatterns.Length; r++)
                     {
+                        if (r >= outputPatterns.Length || inputPatterns[r] == null || outputPatterns[r] == null)
+                        {
+                            continue;
+                        }
                         string newName = new Regex(inputPatterns[r], RegexOptions.IgnoreCase).Replace(files[f].Name, outputPatterns[r]);
                         if (newName != files[f].Name)
                         {
