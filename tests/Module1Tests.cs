@@ -11,7 +11,7 @@ namespace rendavel.RegExpFileRename.Tests
     public class Module1Tests : IDisposable
     {
         private static readonly string root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", ".."));
-        private static readonly string exe = Path.Combine(root, "src", "C++", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net48", "RegExpFileRename.exe");
+        private static readonly string exe = Path.Combine(root, "src", "RegExpFileRename", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net48", "RegExpFileRename.exe");
         private static readonly string shell = Path.Combine("registry", "ClassesRoot", "directory", "shell");
         private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
