@@ -126,7 +126,7 @@ namespace rendavel.RegExpFileRename
                                 {
                                     if (index + 1 > inputPatterns.Length)
                                     {
-                                        Array.Resize<string>(ref inputPatterns, index + 1);
+                                        Array.Resize(ref inputPatterns, index + 1);
                                     }
                                     inputPatterns[index] = pattern;
                                 }
@@ -134,7 +134,7 @@ namespace rendavel.RegExpFileRename
                                 {
                                     if (index + 1 > outputPatterns.Length)
                                     {
-                                        Array.Resize<string>(ref outputPatterns, index + 1);
+                                        Array.Resize(ref outputPatterns, index + 1);
                                     }
                                     outputPatterns[index] = pattern;
                                 }
@@ -163,7 +163,7 @@ namespace rendavel.RegExpFileRename
 
             if (createEntry)
             {
-                ConsoleKeyInfo keyInfo = default(ConsoleKeyInfo);
+                ConsoleKeyInfo keyInfo;
                 if (menuName.Length <= 1)
                 {
                     Console.WriteLine("Please supply menu entry name: -e<Name>");
